@@ -51,11 +51,15 @@ namespace SharpRadio.Tests
             }
         }
 
-        private void Play(string url)
+        private void PressPlay(string url)
         {
             Find<TextBox>("Url_Text").Text = url;
             Find<Button>("Play_Button").PerformClick();
-            WaitFor(() => Status != "Loading stream...");
+        }
+
+        private void Play(string url)
+        {
+            PressPlay(url);
             WaitFor(() => Status == "Playing...");
         }
 
@@ -81,8 +85,7 @@ namespace SharpRadio.Tests
         public void PlaysPlaylistWithTagsAndInfoThenStops()
         {
             var seen = "";
-            Find<TextBox>("Url_Text").Text = Station + "radio.pls";
-            Find<Button>("Play_Button").PerformClick();
+            PressPlay(Station + "radio.pls");
             WaitFor(() => (seen += Status + "|").Contains("Playing..."));
             Assert.Contains("Buffering...", seen);
             Assert.Matches(@"^HTTP/1\.\d 200", Find<Label>("Info_Label").Text);
@@ -127,8 +130,7 @@ namespace SharpRadio.Tests
         [Fact]
         public void UrlThatCannotBeOpenedGivesError()
         {
-            Find<TextBox>("Url_Text").Text = "http://127.0.0.1:9/radio.pls";
-            Find<Button>("Play_Button").PerformClick();
+            PressPlay("http://127.0.0.1:9/radio.pls");
             WaitFor(() => Status == "Error");
             Assert.True(Find<Button>("Play_Button").Enabled);
         }

@@ -109,8 +109,10 @@ namespace Un4seen.Bass
         public static bool BASS_ChannelPlay(int handle, bool restart)
         {
             var stream = Find(handle);
-            if (stream == null || stream.Play())
-                return stream != null;
+            if (stream == null)
+                return false;
+            if (stream.Play())
+                return true;
             _error = BASSError.BASS_ERROR_FILEFORM;
             return false;
         }
