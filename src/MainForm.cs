@@ -309,7 +309,7 @@ namespace SharpRadio
 
         private void Engine_Warning(string warning)
         {
-            BeginInvokeViaSyncContext(() => SetError(warning));
+            BeginInvokeViaSyncContext(() => SetError("{0}", warning));
         }
 
         private void Engine_MessageReceived(string msg)
@@ -371,7 +371,7 @@ namespace SharpRadio
         {
             if (e.Error != null)
             {
-                SetError(e.Error.ToString());
+                SetError("{0}", e.Error.ToString());
                 // The strategy is still Play, so re-enabling the button lets the user retry after
                 // a failed load.
                 Play_Button.Enabled = true;

@@ -130,7 +130,7 @@ namespace SharpRadio.Tests
         [Fact]
         public void UrlThatCannotBeOpenedGivesError()
         {
-            PressPlay("http://127.0.0.1:9/radio.pls");
+            PressPlay("http://127.0.0.1:9/{radio}.pls");
             WaitFor(() => Status == "Error");
             Assert.True(Find<Button>("Play_Button").Enabled);
         }
