@@ -253,12 +253,11 @@ namespace SharpRadio
 
         private void BeginInvokeViaSyncContext(Action guiAction)
         {
-            var gui = this;
             _syncContext.Post(delegate
                               {
                                   // A posted delegate can run after the form has closed, so
                                   // disposed controls are not touched.
-                                  if (gui.IsDisposed == false)
+                                  if (IsDisposed == false)
                                       guiAction();
                               },
                               null);
@@ -266,12 +265,11 @@ namespace SharpRadio
 
         private void InvokeViaSyncContext(Action guiAction)
         { 
-            var gui = this;
             // Send blocks the caller until the UI thread has run the delegate, which lets worker
             // threads read control values such as the volume. On the UI thread it runs inline.
             _syncContext.Send(delegate
                               {
-                                  if (gui.IsDisposed == false)
+                                  if (IsDisposed == false)
                                       guiAction();
                               },
                               null);
